@@ -378,8 +378,9 @@ public class StructuredPropertyBag : ICloneable {
                     }
                     return false;
                 }
+                // As below: with the string used up, only '*' may be left in the pattern.
                 if(strIndex >= strLength) {
-                    return false;
+                    return patternInternal.TrimEnd('*').Length <= patternIndex;
                 }
             } else {
                 // After a '*', the rest of the pattern is matched recursively against each later

@@ -997,6 +997,8 @@ public class StructuredPropertyBag : ICloneable {
             string[]            pathNameOldStrArr = AllSectionPathNamesByName(searchStartPath , oldSectionName);
             int                 index;
             string              path;
+            // Deepest paths first, so each path still resolves when its turn comes.
+            Array.Reverse(pathNameOldStrArr);
             foreach(string currentPathName in pathNameOldStrArr) {
                 // A path with no delimiter is a direct child of this bag, so it is renamed
                 // relative to the empty path.

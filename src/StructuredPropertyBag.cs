@@ -185,7 +185,11 @@ public class StructuredPropertyBag : ICloneable {
             this.propertyValue = propertyValue;
         }
         override public object Clone() {
-            return new BinaryProperty(name, propertyValue);
+            if(propertyValue != null) {
+                return new BinaryProperty(name , (byte[]) propertyValue.Clone());
+            } else {
+                return new BinaryProperty(name, propertyValue);
+            }
         }
         public override bool Equals(object obj) {
             if(System.Object.ReferenceEquals(this, obj)) {
@@ -198,7 +202,8 @@ public class StructuredPropertyBag : ICloneable {
                 return false;
             }
             BinaryProperty other = (BinaryProperty) obj;
-            if(propertyValue != other.propertyValue) {
+            // Arrays are compared by content, so a value read back from XML equals the original.
+            if(StructuralComparisons.StructuralEqualityComparer.Equals(propertyValue , other.propertyValue) == false) {
                 return false;
             }
             return true;
@@ -684,8 +689,11 @@ public class StructuredPropertyBag : ICloneable {
         return true;
     }
         
+    /// <summary>
+    /// Hashes the name the way Equals compares it, so equal bags hash alike.
+    /// </summary>
     public override int GetHashCode() {
-        return base.GetHashCode();
+        return CultureInfo.InvariantCulture.CompareInfo.GetHashCode(Name , CompareOptions.IgnoreCase);
     }
 
 /* ConstructorAndObjectInterface  ends here    ****************************************************************************/
@@ -1496,8 +1504,8 @@ public class StructuredPropertyBag : ICloneable {
     }
 
     /// <summary>
-    /// With createIfNotExist, a missing property is added and marks the containing bag dirty. The
-    /// name is not passed through IsValidName on this path.
+    /// With createIfNotExist, a missing property is added and marks the containing bag dirty. A
+    /// name that fails IsValidName is not added, and the call throws as for a missing property.
     /// </summary>
     public void SetBooleanPropertyValue (string path , string propertyName , bool propertyValue , bool createIfNotExist) {
         StructuredPropertyBag   containingStructuredPropertyBag = ContainedStructuredPropertyBag(path);
@@ -1514,7 +1522,7 @@ public class StructuredPropertyBag : ICloneable {
                     throw new ArgumentException(String.Format("Invalid type for property <{0}> at Name:<{1}>" , propertyName , Name));
                 }
             } else {
-                if(createIfNotExist == true) {
+                if(createIfNotExist == true && IsValidName(propertyName) == true) {
                     BooleanProperty         booleanProperty = new BooleanProperty(propertyName , propertyValue);
                     containingStructuredPropertyBag.propertyHashtable.Add(propertyName , booleanProperty);
                     containingStructuredPropertyBag.SetIsDirty(true);
@@ -1562,7 +1570,7 @@ public class StructuredPropertyBag : ICloneable {
                     throw new ArgumentException(String.Format("Invalid type for property <{0}> at Name:<{1}>" , propertyName , Name));
                 }
             } else {
-                if(createIfNotExist == true) {
+                if(createIfNotExist == true && IsValidName(propertyName) == true) {
                     BooleanProperty         booleanProperty = new BooleanProperty(propertyName , initialPropertyValueIfNotExist);
                     containingStructuredPropertyBag.propertyHashtable.Add(propertyName , booleanProperty);
                     containingStructuredPropertyBag.SetIsDirty(true);
@@ -1632,7 +1640,7 @@ public class StructuredPropertyBag : ICloneable {
                     throw new ArgumentException(String.Format("Invalid type for property <{0}> at Name:<{1}>" , propertyName , Name));
                 }
             } else {
-                if(createIfNotExist == true) {
+                if(createIfNotExist == true && IsValidName(propertyName) == true) {
                     IntegerProperty         integerProperty = new IntegerProperty(propertyName , propertyValue);
                     containingStructuredPropertyBag.propertyHashtable.Add(propertyName , integerProperty);
                     containingStructuredPropertyBag.SetIsDirty(true);
@@ -1676,7 +1684,7 @@ public class StructuredPropertyBag : ICloneable {
                     throw new ArgumentException(String.Format("Invalid type for property <{0}> at Name:<{1}>" , propertyName , Name));
                 }
             } else {
-                if(createIfNotExist == true) {
+                if(createIfNotExist == true && IsValidName(propertyName) == true) {
                     IntegerProperty         integerProperty = new IntegerProperty(propertyName , initialPropertyValueIfNotExist);
                     containingStructuredPropertyBag.propertyHashtable.Add(propertyName , integerProperty);
                     containingStructuredPropertyBag.SetIsDirty(true);
@@ -1746,7 +1754,7 @@ public class StructuredPropertyBag : ICloneable {
                     throw new ArgumentException(String.Format("Invalid type for property <{0}> at Name:<{1}>" , propertyName , Name));
                 }
             } else {
-                if(createIfNotExist == true) {
+                if(createIfNotExist == true && IsValidName(propertyName) == true) {
                     FloatingPointProperty   floatingPointProperty = new FloatingPointProperty(propertyName , propertyValue);
                     containingStructuredPropertyBag.propertyHashtable.Add(propertyName , floatingPointProperty);
                     containingStructuredPropertyBag.SetIsDirty(true);
@@ -1790,7 +1798,7 @@ public class StructuredPropertyBag : ICloneable {
                     throw new ArgumentException(String.Format("Invalid type for property <{0}> at Name:<{1}>" , propertyName , Name));
                 }
             } else {
-                if(createIfNotExist == true) {
+                if(createIfNotExist == true && IsValidName(propertyName) == true) {
                     FloatingPointProperty   floatingPointProperty = new FloatingPointProperty(propertyName , initialPropertyValueIfNotExist);
                     containingStructuredPropertyBag.propertyHashtable.Add(propertyName , floatingPointProperty);
                     containingStructuredPropertyBag.SetIsDirty(true);
@@ -1862,7 +1870,7 @@ public class StructuredPropertyBag : ICloneable {
                     throw new ArgumentException(String.Format("Invalid type for property <{0}> at Name:<{1}>" , propertyName , Name));
                 }
             } else {
-                if(createIfNotExist == true) {
+                if(createIfNotExist == true && IsValidName(propertyName) == true) {
                     BinaryProperty          binaryProperty = new BinaryProperty(propertyName , propertyValue);
                     containingStructuredPropertyBag.propertyHashtable.Add(propertyName , binaryProperty);
                     containingStructuredPropertyBag.SetIsDirty(true);
@@ -1906,7 +1914,7 @@ public class StructuredPropertyBag : ICloneable {
                     throw new ArgumentException(String.Format("Invalid type for property <{0}> at Name:<{1}>" , propertyName , Name));
                 }
             } else {
-                if(createIfNotExist == true) {
+                if(createIfNotExist == true && IsValidName(propertyName) == true) {
                     BinaryProperty          binaryProperty = new BinaryProperty(propertyName , initialPropertyValueIfNotExist);
                     containingStructuredPropertyBag.propertyHashtable.Add(propertyName , binaryProperty);
                     containingStructuredPropertyBag.SetIsDirty(true);
@@ -1976,7 +1984,7 @@ public class StructuredPropertyBag : ICloneable {
                     throw new ArgumentException(String.Format("Invalid type for property <{0}> at Name:<{1}>" , propertyName , Name));
                 }
             } else {
-                if(createIfNotExist == true) {
+                if(createIfNotExist == true && IsValidName(propertyName) == true) {
                     TextProperty            textProperty = new TextProperty(propertyName , propertyValue);
                     containingStructuredPropertyBag.propertyHashtable.Add(propertyName , textProperty);
                     containingStructuredPropertyBag.SetIsDirty(true);
@@ -2020,7 +2028,7 @@ public class StructuredPropertyBag : ICloneable {
                     throw new ArgumentException(String.Format("Invalid type for property <{0}> at Name:<{1}>" , propertyName , Name));
                 }
             } else {
-                if(createIfNotExist == true) {
+                if(createIfNotExist == true && IsValidName(propertyName) == true) {
                     TextProperty            textProperty = new TextProperty(propertyName , initialPropertyValueIfNotExist);
                     containingStructuredPropertyBag.propertyHashtable.Add(propertyName , textProperty);
                     containingStructuredPropertyBag.SetIsDirty(true);
@@ -2688,7 +2696,7 @@ public class StructuredPropertyBag : ICloneable {
     public void LoadFromSpbXmlFile(string spbXmlFileName) {
         RemoveAllContent();
         Name = MakeValidName(String.Empty);
-        XmlTextReader           xmlTextReader = new XmlTextReader(spbXmlFileName);
+        using XmlTextReader     xmlTextReader = new XmlTextReader(spbXmlFileName);
         xmlTextReader.Normalization       = false;
         // With no resolver, external entities and DTDs are not fetched while the file is read.
         xmlTextReader.XmlResolver         = null;
@@ -2720,7 +2728,7 @@ public class StructuredPropertyBag : ICloneable {
     
     public void SaveToSpbXmlFile(string spbXmlFileName) {
         // UTF8Encoding(false) writes no byte-order mark.
-        XmlTextWriter       xmlTextWriter = new XmlTextWriter(spbXmlFileName , new UTF8Encoding(false));
+        using XmlTextWriter xmlTextWriter = new XmlTextWriter(spbXmlFileName , new UTF8Encoding(false));
         if(GenerateFormattedSpbXml == true) {
             xmlTextWriter.Formatting = Formatting.Indented;
         }
@@ -2906,6 +2914,7 @@ public class StructuredPropertyBag : ICloneable {
                                 throw new ArgumentException(String.Format("Invalid format at line:{0} pos:{1}" , xmlTextReader.LineNumber , xmlTextReader.LinePosition));
                             }
                         }
+                        containingStructuredPropertyBag.SetIsDirty(true);
                         break;
                     }
                 }
@@ -3008,8 +3017,9 @@ public class StructuredPropertyBag : ICloneable {
     
     /// <summary>
     /// Merges another bag with the same name, compared case-insensitively, into this one. New
-    /// properties and sections are added. Existing properties are replaced only when overwriting is
-    /// allowed. Sections with the same name are merged recursively. A name mismatch throws.
+    /// properties and sections are added as copies, the sections carrying this bag's delimiter.
+    /// Existing properties are replaced by copies only when overwriting is allowed. Sections with
+    /// the same name are merged recursively. A name mismatch throws.
     /// </summary>
     private void InternalMerge(StructuredPropertyBag structuredPropertyBag , bool allowOverwriteExistingProperties) {
         if(String.Compare(Name , structuredPropertyBag.Name , ConstIgnoreCase) == 0) {
@@ -3019,11 +3029,11 @@ public class StructuredPropertyBag : ICloneable {
                 if(propertyHashtable.Contains(baseProperty.name) == true) {
                     if(allowOverwriteExistingProperties == true) {
                         propertyHashtable.Remove(baseProperty.name);
-                        propertyHashtable.Add(baseProperty.name , baseProperty);
+                        propertyHashtable.Add(baseProperty.name , baseProperty.Clone());
                         SetIsDirty(true);
                     }
                 } else {
-                    propertyHashtable.Add(baseProperty.name , baseProperty);
+                    propertyHashtable.Add(baseProperty.name , baseProperty.Clone());
                     SetIsDirty(true);
                 }
             }
@@ -3035,7 +3045,9 @@ public class StructuredPropertyBag : ICloneable {
                     structuredPropertyBagWithThisName = (StructuredPropertyBag) structuredPropertyBagHashtable[otherStructuredPropertyBag.Name];
                     structuredPropertyBagWithThisName.InternalMerge(otherStructuredPropertyBag , allowOverwriteExistingProperties);
                 } else {
-                    structuredPropertyBagHashtable.Add(otherStructuredPropertyBag.Name , otherStructuredPropertyBag);
+                    structuredPropertyBagWithThisName = otherStructuredPropertyBag.ContentAsStructuredPropertyBag();
+                    structuredPropertyBagWithThisName.PathDelimiter = PathDelimiter;
+                    structuredPropertyBagHashtable.Add(otherStructuredPropertyBag.Name , structuredPropertyBagWithThisName);
                     SetIsDirty(true);
                 }
             }
@@ -3103,9 +3115,13 @@ public class StructuredPropertyBag : ICloneable {
     /// <summary>
     /// Reads child elements until the closing SPB tag of the current section. Unknown element names
     /// are skipped. An end tag for anything other than an SPB element throws, so property elements
-    /// must be empty elements, as EncodeProperty writes them.
+    /// must be empty elements, as EncodeProperty writes them. An empty SPB element has no closing
+    /// tag and no children, so nothing is read for it.
     /// </summary>
     private void InternalSetSpbXml(XmlTextReader xmlTextReader) {
+        if(xmlTextReader.IsEmptyElement == true) {
+            return;
+        }
         while(xmlTextReader.Read()) {
             switch(xmlTextReader.NodeType) {
             case XmlNodeType.Element: {
@@ -3337,8 +3353,13 @@ public class StructuredPropertyBag : ICloneable {
             BinaryProperty          binaryProperty = (BinaryProperty) baseProperty;
             xmlTextWriter.WriteStartElement(ConstBinaryPropertyTypeElementStr);
             xmlTextWriter.WriteAttributeString(ConstNameAttributeNameStr , binaryProperty.name);
-            // Base64 keeps raw bytes safe to store inside an XML attribute.
-            xmlTextWriter.WriteAttributeString(ConstValueAttributeNameStr , Convert.ToBase64String(binaryProperty.propertyValue , 0 , binaryProperty.propertyValue.Length));
+            // Base64 keeps raw bytes safe to store inside an XML attribute. A null array is written
+            // as an empty value, which reads back as an empty array.
+            if(binaryProperty.propertyValue != null) {
+                xmlTextWriter.WriteAttributeString(ConstValueAttributeNameStr , Convert.ToBase64String(binaryProperty.propertyValue , 0 , binaryProperty.propertyValue.Length));
+            } else {
+                xmlTextWriter.WriteAttributeString(ConstValueAttributeNameStr , String.Empty);
+            }
             xmlTextWriter.WriteEndElement();
         } else if(baseProperty.GetType() == typeof(TextProperty)) {
             TextProperty            textProperty = (TextProperty) baseProperty;

@@ -398,6 +398,9 @@ public class StructuredPropertyBagTests {
         Assert.True(copy.Equals(bag));
         Assert.Equal("x<y \"z\"" , copy.TextPropertyValue("" , "T"));
         Assert.False(copy.IsDirty());
+        copy.SetSpbXml("<SPB name=\"r\"><SPB name=\"e\" /><NTP_INT name=\"P\" value=\"1\" /></SPB>");
+        Assert.True(copy.IsSectionEmpty("" , "e"));
+        Assert.True(copy.IsProperty("" , "P"));
     }
 
     [Fact]
@@ -444,6 +447,9 @@ public class StructuredPropertyBagTests {
         Assert.Equal("<NTP_INT name=\"Port\" value=\"8080\" />" , propertyXml);
         other.SetSpbXmlAsProperty("" , propertyXml);
         Assert.Equal(8080 , other.IntegerPropertyValue("" , "Port"));
+        Assert.True(other.IsDirty());
+        bag.AddBinaryProperty("Net" , "Nul" , null);
+        Assert.Equal("<NTP_BIN name=\"Nul\" value=\"\" />" , bag.PropertyAsSpbXml("Net" , "Nul"));
         Assert.Throws<ArgumentException>(() => other.SetSpbXmlAsProperty("" , propertyXml));
         Assert.Throws<ArgumentException>(() => other.SetSpbXmlAsProperty("" , "<SPB name=\"x\"></SPB>"));
         Assert.Throws<ArgumentException>(() => bag.SectionAsSpbXml("" , "Missing"));
@@ -487,6 +493,7 @@ public class StructuredPropertyBagTests {
             Assert.Equal(new byte[] {0 , 255 , 7} , loaded.BinaryPropertyValue("Net.Http" , "Key"));
             Assert.Equal("a & b" , loaded.TextPropertyValue("Net.Http" , "Host"));
             Assert.False(loaded.IsDirty());
+            Assert.True(loaded.Equals(bag));
         } finally {
             File.Delete(fileName);
         }
@@ -550,6 +557,10 @@ public class StructuredPropertyBagTests {
         Assert.Equal("h" , bag.TextPropertyValue("Net" , "Host"));
         bag.SetStructuredPropertyBagAsSection("" , section , true , true);
         Assert.Equal(2 , bag.IntegerPropertyValue("Net" , "Port"));
+        section.CreatePath("A.B.C");
+        bag.PathDelimiter = '/';
+        bag.SetStructuredPropertyBagAsSection("" , section , true , false);
+        Assert.True(bag.IsPath("Net/A/B/C"));
     }
 
     // Size estimates

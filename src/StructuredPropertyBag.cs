@@ -2701,9 +2701,7 @@ public class StructuredPropertyBag : ICloneable {
         // With no resolver, external entities and DTDs are not fetched while the file is read.
         xmlTextReader.XmlResolver         = null;
         xmlTextReader.WhitespaceHandling  = WhitespaceHandling.None;
-        XmlNodeType             nType;
         while(xmlTextReader.Read()) {
-            nType = xmlTextReader.NodeType;
             if(xmlTextReader.NodeType == XmlNodeType.Element && xmlTextReader.Name == ConstStructuredPropertyBagElementStr) {
                 if(xmlTextReader.AttributeCount >= 1) {
                     bool            isDirty = false;
@@ -2758,9 +2756,7 @@ public class StructuredPropertyBag : ICloneable {
         xmlTextReader.Normalization       = false;
         xmlTextReader.XmlResolver         = null;
         xmlTextReader.WhitespaceHandling  = WhitespaceHandling.None;
-        XmlNodeType             nType;
         while(xmlTextReader.Read()) {
-            nType = xmlTextReader.NodeType;
             if(xmlTextReader.NodeType == XmlNodeType.Element && xmlTextReader.Name == ConstStructuredPropertyBagElementStr) {
                 if(xmlTextReader.AttributeCount >= 1) {
                     bool            isDirty = false;
@@ -2885,9 +2881,7 @@ public class StructuredPropertyBag : ICloneable {
                 xmlTextReader.Normalization       = false;
                 xmlTextReader.XmlResolver         = null;
                 xmlTextReader.WhitespaceHandling  = WhitespaceHandling.None;
-                XmlNodeType             nType;
                 while(xmlTextReader.Read()) {
-                    nType = xmlTextReader.NodeType;
                     if(xmlTextReader.NodeType == XmlNodeType.Element) {
                         switch(xmlTextReader.Name) {
                             case ConstBooleanPropertyTypeElementStr: {

@@ -2072,8 +2072,8 @@ public class StructuredPropertyBag : ICloneable {
                     BaseProperty            baseProperty = (BaseProperty) containingStructuredPropertyBag.propertyHashtable[oldPropertyName];
                     if(baseProperty != null) {
                         containingStructuredPropertyBag.propertyHashtable.Remove(oldPropertyName);
-                        ((BaseProperty) baseProperty).name  = newPropertyName;
-                        ((BaseProperty) baseProperty).dirty = true;
+                        baseProperty.name  = newPropertyName;
+                        baseProperty.dirty = true;
                         containingStructuredPropertyBag.propertyHashtable.Add(newPropertyName , baseProperty);
                     } else {
                         throw new ArgumentException(String.Format("Old property <{0}> not found on path <{1}> at Name:<{2}>" , oldPropertyName , path , Name));
@@ -2094,7 +2094,7 @@ public class StructuredPropertyBag : ICloneable {
         if(containingStructuredPropertyBag != null) {
             BaseProperty            baseProperty = (BaseProperty) containingStructuredPropertyBag.propertyHashtable[propertyName];
             if(baseProperty != null) {
-                ((BaseProperty) baseProperty).dirty = isDirty;
+                baseProperty.dirty = isDirty;
             } else {
                 throw new ArgumentException(String.Format("Property <{0}> does not exist on path <{1}> at Name:<{2}>" , propertyName , path , Name));
             }
@@ -2108,7 +2108,7 @@ public class StructuredPropertyBag : ICloneable {
         if(containingStructuredPropertyBag != null) {
             BaseProperty            baseProperty = (BaseProperty) containingStructuredPropertyBag.propertyHashtable[propertyName];
             if(baseProperty != null) {
-                return ((BaseProperty) baseProperty).dirty;
+                return baseProperty.dirty;
             } else {
                 throw new ArgumentException(String.Format("Property <{0}> does not exist on path <{1}> at Name:<{2}>" , propertyName , path , Name));
             }

@@ -718,11 +718,11 @@ public class StructuredPropertyBag : ICloneable {
     /// </summary>
     public string MakeValidName(string name) {
         if(name.Length > 0) {
-            string      InternalName = name;
-            foreach(char PathDelimiter in ValidPathDelimiterChars) {
-                InternalName = InternalName.Replace(PathDelimiter , ConstInvalidCharReplacementChar);
+            string      validName = name;
+            foreach(char delimiterChar in ValidPathDelimiterChars) {
+                validName = validName.Replace(delimiterChar , ConstInvalidCharReplacementChar);
             }
-            return InternalName;
+            return validName;
         } else {
             return  "_";
         }
